@@ -13,7 +13,7 @@ namespace Versioning.NetConsumerLib
 {
     public class VersioningApi
     {
-        public static string ApiUri = "http://api.versions.example/versioning/api/version/";
+        public static string ApiUri = "https://api.versions.example/versioning/api/version/";
 
         internal static readonly LoginModel Login = new LoginModel()
         {

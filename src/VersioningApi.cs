@@ -93,9 +93,9 @@ namespace Versioning.NetConsumerLib
 
             using (var Resp = Request.GetResponse())
             {
-                var ct =  new ContentDisposition(Resp.Headers["Content-Disposition"]);
+                var Disposition = new ContentDisposition(Resp.Headers["Content-Disposition"]);
                 
-                var NewName = $"{CurrentVersionInfo.AppName}_{Path.GetFileNameWithoutExtension(ct.FileName)}_{DateTime.Now:hhmmss}{Path.GetExtension(ct.FileName)}";
+                var NewName = $"{CurrentVersionInfo.AppName}_{Path.GetFileNameWithoutExtension(Disposition.FileName)}_{DateTime.Now:hhmmss}{Path.GetExtension(Disposition.FileName)}";
 
                 string FileFullName = Path.Combine(OutputFolder,NewName);
 
@@ -140,9 +140,9 @@ namespace Versioning.NetConsumerLib
 
             using (var Resp = Request.GetResponse())
             {
-                var ct = new ContentDisposition(Resp.Headers["Content-Disposition"]);
+                var Disposition = new ContentDisposition(Resp.Headers["Content-Disposition"]);
 
-                var fileName = $"{CurrentVersionInfo.AppName}_{Path.GetFileNameWithoutExtension(ct.FileName)}_{DateTime.Now:hhmmss}{Path.GetExtension(ct.FileName)}";
+                var fileName = $"{CurrentVersionInfo.AppName}_{Path.GetFileNameWithoutExtension(Disposition.FileName)}_{DateTime.Now:hhmmss}{Path.GetExtension(Disposition.FileName)}";
 
                 string FileFullName = Path.Combine(OutputFolder, fileName);
 

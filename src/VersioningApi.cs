@@ -44,7 +44,7 @@ namespace Versioning.NetConsumerLib
             using (WebClient Client = new WebClient())
             {
                 Client.Headers.Add(HttpRequestHeader.ContentType, "application/json");
-                var Versions = await Client.UploadStringTaskAsync(new Uri(ApiUri + "AddApplication"),
+                await Client.UploadStringTaskAsync(new Uri(ApiUri + "AddApplication"),
                     new { Login = Credentials ?? Login, Info = VersionInfo }.ToJson());
             }
         }

@@ -165,10 +165,10 @@ namespace Versioning.NetConsumerLib
             using (WebClient Client = new WebClient())
             {
                 Client.Headers.Add(HttpRequestHeader.ContentType, "application/json");
-                var Versions = Client.UploadString(new Uri(ApiUri + "Latest"),
+                var LatestJson = Client.UploadString(new Uri(ApiUri + "Latest"),
                     new { Login = Credentials ?? Login, Info = CurrentVersionInfo }.ToJson());
 
-                return Versions?.FromJson<AlphaVersionInfo>();
+                return LatestJson?.FromJson<AlphaVersionInfo>();
             }
         }
 
